@@ -83,10 +83,10 @@ namespace VaultScanBootstrap
 
         public static Release FetchLatest(string current)
         {
-            var url = "https://torsatia.example/api/v1/app/releases/latest?product=launcher&channel=stable" +
+            var url = Config.ApiBase + "/app/releases/latest?product=launcher&channel=stable" +
                       (current != null ? "&current_version=" + Uri.EscapeDataString(current) : "");
             var req = (HttpWebRequest)WebRequest.Create(url);
-            req.UserAgent = "VaultScanBootstrap/1.0.1";
+            req.UserAgent = "VaultScanBootstrap/" + Config.Version;
             req.Timeout = 15000;
             req.ReadWriteTimeout = 15000;
             string json;
@@ -116,7 +116,7 @@ namespace VaultScanBootstrap
             // The signature covers only the canonical bytes rebuilt from the parsed fields, so any
             // server-side formatting of the JSON is irrelevant; update_required is not part of the
             // signed body and cannot be trusted.
-            if (!Ed25519.Verify(Convert.FromBase64String("WIbcwAuN8fuegmTWCj57GO7H/FB8RZEmIoz3nBCuW34="), Canonical(release), signature))
+            if (!Ed25519.Verify(Convert.FromBase64String(Config.ReleasePublicKey), Canonical(release), signature))
                 throw new InvalidDataException("Release signature is invalid");
             return release;
         }
@@ -166,7 +166,7 @@ namespace VaultScanBootstrap
             if (File.Exists(archive) && new FileInfo(archive).Length == release.Size && FileSha256(archive) == release.Sha256)
                 return archive;
             var req = (HttpWebRequest)WebRequest.Create(release.Url);
-            req.UserAgent = "VaultScanBootstrap/1.0.1";
+            req.UserAgent = "VaultScanBootstrap/" + Config.Version;
             req.Timeout = 30000;
             req.ReadWriteTimeout = 60000;
             long total = 0;
@@ -406,11 +406,11 @@ namespace VaultScanBootstrap
                 {
                     key.SetValue("DisplayName", "torsaTia");
                     key.SetValue("DisplayIcon", StubPath + ",0");
-                    key.SetValue("DisplayVersion", launcherVersion ?? "1.0.1");
+                    key.SetValue("DisplayVersion", launcherVersion ?? Config.Version);
                     key.SetValue("Publisher", "Example Publisher");
                     key.SetValue("InstallLocation", Root);
                     key.SetValue("UninstallString", "\"" + StubPath + "\" --uninstall");
-                    key.SetValue("URLInfoAbout", "https://torsatia.example");
+                    key.SetValue("URLInfoAbout", Config.Website);
                     key.SetValue("NoModify", 1, RegistryValueKind.DWord);
                     key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
                     // The registry value is in kilobytes, hence the division by 1024; an

@@ -18,9 +18,18 @@ namespace VaultScanBootstrap
     internal static class Config
     {
         public const string Version = "1.0.1";
-        public const string ApiBase = "https://updates.example/api/v1";
         public const string Website = "https://updates.example";
-        public const string ReleasePublicKey = "WIbcwAuN8fuegmTWCj57GO7H/FB8RZEmIoz3nBCuW34=";
+
+        // VAULTSCAN_API and VAULTSCAN_RELEASE_KEY point the program at another release server; the
+        // built-in values are the default.
+        public static string ApiBase { get { return Setting("VAULTSCAN_API", "https://updates.example/api/v1"); } }
+        public static string ReleasePublicKey { get { return Setting("VAULTSCAN_RELEASE_KEY", "WIbcwAuN8fuegmTWCj57GO7H/FB8RZEmIoz3nBCuW34="); } }
+
+        private static string Setting(string name, string fallback)
+        {
+            string env = Environment.GetEnvironmentVariable(name);
+            return String.IsNullOrEmpty(env) ? fallback : env;
+        }
     }
 
     internal static class Ed25519
