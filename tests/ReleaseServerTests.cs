@@ -57,6 +57,14 @@ namespace VaultScanBootstrap.Tests
         }
 
         [Fact]
+        public void PortableInstallStaysInItsFolderWithoutRegistryEntries()
+        {
+            Assert.Contains("args=[] VAULTSCAN_BOOTSTRAP=" + Installer.StubPath, Run(Exe, null));
+            Assert.Equal("1.2.0", Installer.InstalledVersion());
+            Assert.False(Directory.Exists(Path.Combine(Home, ".mono", "registry")));
+        }
+
+        [Fact]
         public void ABadSignatureInstallsNothingAndWaitsForRetryOrClose()
         {
             string log = Path.Combine(Installer.Root, "Launcher", "logs", "bootstrap.log");

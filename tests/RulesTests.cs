@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Numerics;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace VaultScanBootstrap.Tests
@@ -44,6 +47,34 @@ namespace VaultScanBootstrap.Tests
         {
             Assert.False(Installer.IsNewer("latest", "1.0"));
             Assert.True(Installer.IsNewer("0.0.1", null));
+        }
+
+        [Theory]
+        [InlineData("scanner", "https://localhost/l.zip", "Release manifest is for another product")]
+        [InlineData("launcher", "http://localhost/l.zip", "Release download must use HTTPS")]
+        [InlineData("launcher", "https://localhost/l.zip", "Release manifest is malformed")]
+        public void FetchLatestRefusesABadManifestBeforeItsSignature(string product, string url, string expected)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string api = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port, before = Environment.GetEnvironmentVariable("VAULTSCAN_API");
+            probe.Stop();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(api + "/");
+                listener.Start();
+                Task.Run(() =>
+                {
+                    var context = listener.GetContext();
+                    byte[] body = Encoding.UTF8.GetBytes("{\"product\":\"" + product + "\",\"version\":\"9.0\",\"download_url\":\"" + url +
+                                                         "\",\"sha256\":\"ab\",\"size\":1,\"signature\":\"\"}");
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                });
+                Environment.SetEnvironmentVariable("VAULTSCAN_API", api);
+                try { Assert.Equal(expected, Assert.Throws<InvalidDataException>(() => Installer.FetchLatest(null)).Message); }
+                finally { Environment.SetEnvironmentVariable("VAULTSCAN_API", before); }
+            }
         }
 
         [Fact]
