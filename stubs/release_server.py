@@ -34,8 +34,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
     def do_GET(self):
         url = urllib.parse.urlsplit(self.path)
         query = dict(urllib.parse.parse_qsl(url.query))
-        if url.path == "/api/v1/app/releases/latest" and latest(query.get("product", "")):
-            _, version, name = latest(query["product"])
+        found = latest(query.get("product", "")) if url.path == "/api/v1/app/releases/latest" else None
+        if found:
+            _, version, name = found
             with open(os.path.join(RELEASES, name), "rb") as f:
                 data = f.read()
             manifest = {"download_url": "https://localhost:%d/downloads/%s" % (self.server.server_port, name),
