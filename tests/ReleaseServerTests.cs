@@ -87,9 +87,10 @@ namespace VaultScanBootstrap.Tests
         public void DownloadRefusesAWrongHashOrAShortSizeAndLeavesNoPart()
         {
             var release = Installer.FetchLatest(null);
+            string sha = release.Sha256;
             release.Sha256 = new string('0', 64);
             Assert.Throws<InvalidDataException>(() => Installer.Download(release, (received, total) => { }));
-            release = Installer.FetchLatest(null);
+            release.Sha256 = sha;
             release.Size -= 1;
             Assert.Throws<InvalidDataException>(() => Installer.Download(release, (received, total) => { }));
             Assert.Empty(Directory.GetFiles(Installer.DownloadsDir));
