@@ -8,6 +8,7 @@ using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -505,9 +506,11 @@ namespace VaultScanBootstrap
 
         private static string Quote(string arg)
         {
-            // Arguments with spaces, quotes or tabs are wrapped in quotes with inner quotes
-            // backslash-escaped; others pass unchanged.
-            return arg.IndexOfAny(new[] { ' ', '"', '\t' }) >= 0 ? "\"" + arg.Replace("\"", "\\\"") + "\"" : arg;
+            // Empty arguments and those with spaces, quotes or tabs are wrapped in quotes; inner
+            // quotes are backslash-escaped and the backslashes before them or before the closing
+            // quote doubled, so they stay literal; others pass unchanged.
+            return arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '"', '\t' }) < 0 ? arg
+                : "\"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
         }
     }
 }
