@@ -342,14 +342,15 @@ namespace VaultScanBootstrap
                 foreach (string old in OldShortcutNames)
                 {
                     string path = Path.Combine(dir, old);
-                    // A new shortcut is created before the old one is removed, so a failed
-                    // creation still leaves the old link behind only if deletion also fails later.
-                    if (File.Exists(path)) { CreateShortcut(Path.Combine(dir, ShortcutName)); TryDelete(path); }
+                    // The new shortcut is created first and the old link removed only once it
+                    // exists, so a failed creation leaves the old link behind.
+                    if (File.Exists(path)) { CreateShortcut(Path.Combine(dir, ShortcutName)); if (File.Exists(Path.Combine(dir, ShortcutName))) TryDelete(path); }
                 }
         }
 
         public static void CopyNewer(string source, string target)
         {
+            bool renamed = false;
             try
             {
                 if (File.Exists(target))
