@@ -363,13 +363,15 @@ namespace VaultScanBootstrap
                     // the running exe cannot be overwritten, but it can be renamed
                     string old = target + ".old";
                     TryDelete(old);
-                    File.Move(target, old);
+                    File.Move(target, old); renamed = true;
                 }
                 File.Copy(source, target, true);
             }
             catch (Exception)
             {
-                // the installed copy stays usable; retried on the next run
+                // the renamed copy is put back, so the installed copy stays usable; retried on the
+                // next run
+                if (renamed) { TryDelete(target); try { File.Move(target + ".old", target); } catch (Exception) { } }
             }
         }
 
