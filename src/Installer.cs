@@ -444,7 +444,7 @@ namespace VaultScanBootstrap
                 {
                     // Only processes whose executable lies under Root are killed, so same-named
                     // programs elsewhere survive, and the current process is skipped.
-                    try { if (p.Id != self && p.MainModule.FileName.StartsWith(Root, StringComparison.OrdinalIgnoreCase)) { p.Kill(); p.WaitForExit(5000); } }
+                    try { if (p.Id != self && p.MainModule.FileName.StartsWith(Root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) { p.Kill(); p.WaitForExit(5000); } }
                     catch (Exception) { }
                 }
             foreach (string dir in ShortcutDirs())
