@@ -220,7 +220,7 @@ namespace VaultScanBootstrap
             base.OnPaint(e);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             using (var pen = new Pen(Border)) e.Graphics.DrawRectangle(pen, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
-            if (appIcon != null) e.Graphics.DrawIcon(new Icon(appIcon, 44, 44), new Rectangle(28, 28, 44, 44));
+            if (appIcon != null) using (var icon = new Icon(appIcon, 44, 44)) e.Graphics.DrawIcon(icon, new Rectangle(28, 28, 44, 44));
         }
         private void DragWindow(object sender, MouseEventArgs e)
         {
