@@ -56,8 +56,8 @@ namespace VaultScanBootstrap
         {
             try
             {
-                var hit = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Pointer));
-                string v = Convert.ToString(hit["version"]);
+                var current = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Pointer));
+                string v = Convert.ToString(current["version"]);
                 // A pointer is only honoured if its folder still holds the launcher and the
                 // version parses; any read or parse error counts as not installed.
                 return File.Exists(Path.Combine(VersionsDir, v, LauncherExe)) && ParseVersion(v) != null ? v : null;
@@ -94,17 +94,17 @@ namespace VaultScanBootstrap
             using (var res = (HttpWebResponse)req.GetResponse())
             using (var sr = new StreamReader(res.GetResponseStream(), Encoding.UTF8))
                 json = sr.ReadToEnd();
-            var hit = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
+            var manifest = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
             var release = new Release
             {
-                Product = Convert.ToString(hit["product"]),
-                Version = Convert.ToString(hit["version"]),
-                Url = Convert.ToString(hit["download_url"]),
-                Sha256 = Convert.ToString(hit["sha256"]).ToLowerInvariant(),
-                Size = Convert.ToInt64(hit["size"]),
-                Required = hit.ContainsKey("update_required") && Convert.ToBoolean(hit["update_required"])
+                Product = Convert.ToString(manifest["product"]),
+                Version = Convert.ToString(manifest["version"]),
+                Url = Convert.ToString(manifest["download_url"]),
+                Sha256 = Convert.ToString(manifest["sha256"]).ToLowerInvariant(),
+                Size = Convert.ToInt64(manifest["size"]),
+                Required = manifest.ContainsKey("update_required") && Convert.ToBoolean(manifest["update_required"])
             };
-            byte[] signature = Convert.FromBase64String(Convert.ToString(hit["signature"]));
+            byte[] signature = Convert.FromBase64String(Convert.ToString(manifest["signature"]));
             if (release.Product != "launcher")
                 throw new InvalidDataException("Release manifest is for another product");
             if (!release.Url.StartsWith("https://", StringComparison.Ordinal))
