@@ -91,7 +91,7 @@ namespace VaultScanBootstrap
             req.Timeout = 15000;
             req.ReadWriteTimeout = 15000;
             string json;
-            using (var res = (HttpWebResponse)req.GetResponse())
+            using (var res = req.GetResponse())
             using (var sr = new StreamReader(res.GetResponseStream(), Encoding.UTF8))
                 json = sr.ReadToEnd();
             var manifest = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
@@ -173,7 +173,7 @@ namespace VaultScanBootstrap
             long total = 0;
             try
             {
-                using (var res = (HttpWebResponse)req.GetResponse())
+                using (var res = req.GetResponse())
                 {
                     // A redirect can move the final URI off HTTPS even when the manifest URL was
                     // HTTPS, so the scheme is checked after following redirects.
