@@ -296,7 +296,7 @@ namespace VaultScanBootstrap
                         if (installed == null || release.Required) throw;
                     }
                 }
-                string active = Path.Combine(Installer.VersionsDir, installed, "bootstrap", "VaultScanLauncher.exe");
+                string active = Path.Combine(Installer.VersionsDir, installed, "bootstrap", Installer.LauncherExe);
                 // A newer bootstrap shipped inside the active version replaces the stub for future
                 // runs.
                 if (File.Exists(active)) Installer.CopyNewer(active, Installer.StubPath);
@@ -304,7 +304,7 @@ namespace VaultScanBootstrap
                 Installer.MigrateShortcuts();
                 SetStatus("Starting torsaTia Launcher…", "");
                 Installer.Log("Starting launcher " + installed);
-                Installer.Start(Path.Combine(Installer.VersionsDir, installed, "VaultScanLauncher.exe"), args);
+                Installer.Start(Path.Combine(Installer.VersionsDir, installed, Installer.LauncherExe), args);
                 // done is set before closing so the reveal timer does not show the window.
                 done = true; ExitCode = 0; Ui(Close);
             }
