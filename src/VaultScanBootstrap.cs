@@ -159,7 +159,7 @@ namespace VaultScanBootstrap
             if (w <= 0) return;
             // The gradient spans the whole control, so the colour at a given x does not shift as
             // the bar grows. Math.Max(1, Width) keeps the brush rectangle from having zero width.
-            using (var brush = new LinearGradientBrush(new Rectangle(0, 0, Math.Max(1, Width), Height), Color.FromArgb(91, 140, 255), Color.FromArgb(139, 92, 246), 0f))
+            using (var brush = new LinearGradientBrush(new Rectangle(0, 0, Math.Max(1, Width), Height), SetupForm.Accent, SetupForm.Purple, 0f))
                 e.Graphics.FillRectangle(brush, 0, 0, w, Height);
         }
     }
@@ -168,7 +168,7 @@ namespace VaultScanBootstrap
     {
         [DllImport("user32.dll")] private static extern bool ReleaseCapture();
         [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-        private static readonly Color Background = Color.FromArgb(14, 16, 23), Border = Color.FromArgb(40, 44, 58), Muted = Color.FromArgb(150, 156, 175), Accent = Color.FromArgb(91, 140, 255), Purple = Color.FromArgb(139, 92, 246);
+        internal static readonly Color Background = Color.FromArgb(14, 16, 23), Border = Color.FromArgb(40, 44, 58), Muted = Color.FromArgb(150, 156, 175), Accent = Color.FromArgb(91, 140, 255), Purple = Color.FromArgb(139, 92, 246);
         private readonly bool firstRun;
         private readonly string[] args;
         private readonly Label title = new Label(), status = new Label(), detail = new Label(), credit = new Label();
