@@ -320,10 +320,9 @@ namespace VaultScanBootstrap
         public static void InstallStub()
         {
             Directory.CreateDirectory(Root);
-            string source = Application.ExecutablePath;
             // When already running as the installed stub there is nothing to copy onto itself.
             if (!RunningAsInstalledStub())
-                CopyNewer(source, StubPath);
+                CopyNewer(Application.ExecutablePath, StubPath);
             if (Portable) return;
             foreach (string dir in ShortcutDirs())
                 CreateShortcut(Path.Combine(dir, ShortcutName));

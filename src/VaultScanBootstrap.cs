@@ -98,8 +98,7 @@ namespace VaultScanBootstrap
         {
             // Projective points are compared by cross-multiplying with Z, so no inversion is
             // needed.
-            BigInteger x = Mod(p[0] * q[2] - q[0] * p[2]);
-            return x.IsZero && Mod(p[1] * q[2] - q[1] * p[2]).IsZero;
+            return Mod(p[0] * q[2] - q[0] * p[2]).IsZero && Mod(p[1] * q[2] - q[1] * p[2]).IsZero;
         }
         private static BigInteger LittleEndian(byte[] data, int offset, int count)
         {
